@@ -59,7 +59,7 @@ namespace C1.C1Zip
             {
                 if (UncompressedSize > Int32.MaxValue)
                 {
-                    throw new ZipFileException(Res.GetString("Size is too large to be represented as an Int32, use SizeUncompressedLong instead."), FileName);
+                    throw new ZipFileException(Localizer.Localize("Size is too large to be represented as an Int32, use SizeUncompressedLong instead."), FileName);
                 }
 
                 return (Int32)UncompressedSize;
@@ -73,7 +73,7 @@ namespace C1.C1Zip
             {
                 if (CompressedSize > Int32.MaxValue) 
                 {
-                    throw new ZipFileException(Res.GetString("Size is too large to be represented as an Int32, use SizeCompressedLong instead."), FileName);
+                    throw new ZipFileException(Localizer.Localize("Size is too large to be represented as an Int32, use SizeCompressedLong instead."), FileName);
                 }
                 
                 return (Int32)CompressedSize;
@@ -108,7 +108,7 @@ namespace C1.C1Zip
         public string Comment 
         {
             get { return CommentText; }
-            set { Owner.SetComment(FileName, value); } 
+            set { Owner.SetEntryComment(FileName, value); } 
         }
 
         /// <summary>The attributes set on the file.</summary>
@@ -185,7 +185,7 @@ namespace C1.C1Zip
         /// </summary>
         public bool CheckPassword()
         {
-            return Owner.CheckPassword(this);
+            return Owner.VerifyEntryPassword(this);
         }
 
         /// <summary>
@@ -193,7 +193,7 @@ namespace C1.C1Zip
         /// </summary>
         public Stream OpenReader()
         {
-            return Owner.GetReader(this);
+            return Owner.OpenEntryReader(this);
         }
 
         /// <summary>
@@ -230,7 +230,7 @@ namespace C1.C1Zip
                     {
                         if (dataSize > 28 /* maximum size */)
                         {
-                            throw new ZipFileException(Res.GetString("Inconsistent datasize for ZIP64 extra field."), FileName);
+                            throw new ZipFileException(Localizer.Localize("Inconsistent datasize for ZIP64 extra field."), FileName);
                         }
                         
                         if (UncompressedSize == UInt32.MaxValue)
@@ -260,7 +260,7 @@ namespace C1.C1Zip
 
         private void CheckDataSize(int size)
         {
-            if (size < 8) throw new ZipFileException(Res.GetString("Missing data for ZIP64 extra field"), FileName);
+            if (size < 8) throw new ZipFileException(Localizer.Localize("Missing data for ZIP64 extra field"), FileName);
         }
 
         internal byte[] BuildZip64Extra(bool useDescriptor, out bool addZIP64SizeFields, out bool addZIP64DiskFields)
@@ -336,7 +336,7 @@ namespace C1.C1Zip
 
             // check signature
             byte[] sigBuffer = br.ReadBytes(CentralHeaderSignature.Length);
-            if (sigBuffer.Length != CentralHeaderSignature.Length || !C1ZipFile.CmpBytes(sigBuffer, CentralHeaderSignature, 0))
+            if (sigBuffer.Length != CentralHeaderSignature.Length || !C1ZipFile.MatchesSignature(sigBuffer, CentralHeaderSignature, 0))
             {
                 return false;
             }
@@ -365,7 +365,7 @@ namespace C1.C1Zip
             byte[] nameBytes = br.ReadBytes(nameLength);
             if (nameBytes.Length != nameLength)
             {
-                throw new ZipFileException(Res.GetString("Zip file is corrupted (wrong entry name size)."), FileName);
+                throw new ZipFileException(Localizer.Localize("Zip file is corrupted (wrong entry name size)."), FileName);
             }
 
             this.Name = _encoding.GetString(nameBytes, 0, nameBytes.Length);
@@ -383,7 +383,7 @@ namespace C1.C1Zip
                 nameBytes = br.ReadBytes(commentLength);
                 if (nameBytes.Length != commentLength)
                 {
-                    throw new ZipFileException(Res.GetString("Zip file is corrupted (wrong entry comment size)."), FileName);
+                    throw new ZipFileException(Localizer.Localize("Zip file is corrupted (wrong entry comment size)."), FileName);
                 }
                 CommentText = _encoding.GetString(nameBytes, 0, nameBytes.Length);
             }
@@ -440,12 +440,12 @@ namespace C1.C1Zip
 
         internal bool ReadLocalHeader(Stream stream)
         {
-            stream.Position = Owner._dirOffset + LocalHeaderOffset;
+            stream.Position = Owner._baseOffs + LocalHeaderOffset;
             BinaryReader br = new BinaryReader(stream);
             
 			// check signature
 			byte[] sigBuffer = br.ReadBytes(LocalHeaderSignature.Length);
-            if (sigBuffer.Length != LocalHeaderSignature.Length || !C1ZipFile.CmpBytes(sigBuffer, LocalHeaderSignature, 0))
+            if (sigBuffer.Length != LocalHeaderSignature.Length || !C1ZipFile.MatchesSignature(sigBuffer, LocalHeaderSignature, 0))
             {
                 return false;
             }
@@ -566,7 +566,7 @@ namespace C1.C1Zip
 
         private Encoding _encoding
         {
-            get { return Owner._encoding; }
+            get { return Owner.EntryEncoding; }
         }
 
         private static DateTime DosTimeToDateTime(int sDate, int sTime)

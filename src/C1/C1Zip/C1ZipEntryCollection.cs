@@ -147,7 +147,7 @@ namespace C1.C1Zip
         {
             if (String.Equals(fileName, _file.FileName, StringComparison.OrdinalIgnoreCase))
             {
-                throw new ArgumentException(Res.GetString("Can't add a zip file to itself."));
+                throw new ArgumentException(Localizer.Localize("Can't add a zip file to itself."));
             }
 
             bool fileExists = System.IO.File.Exists(fileName);
@@ -155,10 +155,10 @@ namespace C1.C1Zip
 
             if (!fileExists && !directoryExists)
             {
-                throw new FileNotFoundException(string.Format(Res.GetString("File not found: '{0}'."), fileName));
+                throw new FileNotFoundException(string.Format(Localizer.Localize("File not found: '{0}'."), fileName));
             }
 
-            _file.AddFileOrDirectory(fileName, entryName, dateTime);
+            _file.AddFile(fileName, entryName, dateTime);
         }
 
         /// <summary>Adds a folder (including contents and sub folders) to the Entry 
@@ -239,7 +239,7 @@ namespace C1.C1Zip
                 if (!destDirectory.StartsWith(rootPath, StringComparison.OrdinalIgnoreCase) ||
                     (fileName.Length > 0 && !Path.GetFullPath(Path.Combine(destDirectory, fileName)).StartsWith(rootPath, StringComparison.OrdinalIgnoreCase)))
                 {
-                    throw new ZipFileException(Res.GetString("Entry is outside of the target folder."), entryName);
+                    throw new ZipFileException(Localizer.Localize("Entry is outside of the target folder."), entryName);
                 }
 
                 if (!Directory.Exists(fullName))
@@ -255,7 +255,7 @@ namespace C1.C1Zip
         /// <exception cref="ArgumentOutOfRangeException">If index is greater than count of the entries in this zip or if index is negative.</exception>
         public void Remove(int index)
         {
-            _file.RemoveEntryByIndex(index);
+            _file.RemoveEntryAt(index);
         }
 
         /// <summary>Removes files from this zip based on the specified file name.</summary>
@@ -273,7 +273,7 @@ namespace C1.C1Zip
         /// </exception>
         public void Remove(int[] indices)
         {
-            _file.RemoveEntryByIndex(indices);
+            _file.RemoveEntries(indices);
         }
 
         /// <summary>Removes files from this zip based on the specified file names.</summary>
@@ -307,14 +307,14 @@ namespace C1.C1Zip
         {
             if (String.Equals(destFileName, _file.FileName, StringComparison.OrdinalIgnoreCase))
             {
-                throw new ArgumentException(Res.GetString("Can't extract entry over parent zip file."), destFileName);
+                throw new ArgumentException(Localizer.Localize("Can't extract entry over parent zip file."), destFileName);
             }
             if ((index < 0) || (index >= this.Count))
             {
-                throw new IndexOutOfRangeException(Res.GetString("Invalid index or entry name."));
+                throw new IndexOutOfRangeException(Localizer.Localize("Invalid index or entry name."));
             }
 
-            _file.ExtractEntryByIndex(index, destFileName);
+            _file.ExtractEntry(index, destFileName);
 
         }
 
@@ -379,7 +379,7 @@ namespace C1.C1Zip
         /// <exception cref="ArgumentNullException">The parameter <c>entryName</c> cannot be null.</exception>
         public Stream OpenWriter(string entryName, DateTime dateTime, bool useMemory)
         {
-            return _file.AddEntry(entryName, dateTime, useMemory);
+            return _file.CreateEntryStream(entryName, dateTime, useMemory);
         }
 
         #region internal implementation

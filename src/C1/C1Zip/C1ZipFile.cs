@@ -1204,7 +1204,7 @@ namespace C1.C1Zip
 
         /// <summary>
         /// Opens the archive without reloading entries, reads the entry's local header from it and
-        /// wraps the stream in a C1ZStreamReader, going through a DecryptionStream for encrypted
+        /// wraps the stream in a C1ZStreamReader, going through a ZipCryptoStream for encrypted
         /// entries.
         /// </summary>
         internal Stream OpenEntryReader(C1ZipEntry entry)
@@ -1218,7 +1218,7 @@ namespace C1.C1Zip
                 // in-memory entries, including this one, are kept.
                 inStream = OpenFileStream(this.FileName, true, false);
                 entry.ReadLocalHeader(inStream); // resume header info
-                // With password we use our DecryptionSteam + ZipStreamReader.
+                // With password we use our ZipCryptoStream + C1ZStreamReader.
                 if (entry.IsEncrypted)
                     {
                     // Password is never null because the setter stores empty instead; an empty
@@ -1226,8 +1226,8 @@ namespace C1.C1Zip
                     if (Password == null || Password.Length == 0)
                         throw new ZipFileException(Localizer.Localize("Password not set: can't decrypt data."));
 
-                    DecryptionStream decryptor = new DecryptionStream(entry, inStream);
-                    if (false == decryptor.ConfirmPassword())
+                    ZipCryptoStream decryptor = new ZipCryptoStream(entry, inStream);
+                    if (false == decryptor.VerifyPassword())
                         {
                         throw new ZipFileException(Localizer.Localize("Invalid password: can't decrypt data."));
                         }
@@ -1259,7 +1259,7 @@ namespace C1.C1Zip
             }
 
         /// <summary>
-        /// Checks the password through DecryptionStream.ConfirmPassword without reading any data;
+        /// Checks the password through ZipCryptoStream.VerifyPassword without reading any data;
         /// unencrypted entries always pass.
         /// </summary>
         internal bool VerifyEntryPassword(C1ZipEntry entry)
@@ -1274,9 +1274,9 @@ namespace C1.C1Zip
                 {
                 inStream = OpenFileStream(this.FileName, true, false);
                 entry.ReadLocalHeader(inStream); // resume header info
-                // With password we use our DecryptionSteam + ZipStreamReader.
-                DecryptionStream decryptor = new DecryptionStream(entry, inStream);
-                validPassword = decryptor.ConfirmPassword();
+                // With password we use our ZipCryptoStream + C1ZStreamReader.
+                ZipCryptoStream decryptor = new ZipCryptoStream(entry, inStream);
+                validPassword = decryptor.VerifyPassword();
                 }
             finally
                 {
