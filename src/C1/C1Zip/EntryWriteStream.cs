@@ -117,6 +117,8 @@ namespace C1.C1Zip
         {
             C1ZipEntry entry = _entry;
             bool encrypted = entry.IsEncrypted;
+            if (_staging.Length == 0)
+                _staging.Write(new byte[] { 3, 0 }, 0, 2); // empty deflate data: one empty final block
             entry.Crc = (int)_crc;
             entry.UncompressedSize = _size;
             entry.CompressedSize = _staging.Length + (encrypted ? ZipCryptoStream.EncryptionHeaderSize : 0);
@@ -143,6 +145,23 @@ namespace C1.C1Zip
                 }
                 _staging.Position = 0;
                 C1ZipFile.CopyStream(target, _staging, _staging.Length);
+                if (entry.IsDataDescriptor)
+                {
+                    // flag bit 3 promises a data descriptor behind the data
+                    BinaryWriter bw = new BinaryWriter(strm);
+                    bw.Write(0x08074b50);
+                    bw.Write(entry.Crc);
+                    if (entry.NeedsZip64())
+                    {
+                        bw.Write(entry.CompressedSize);
+                        bw.Write(entry.UncompressedSize);
+                    }
+                    else
+                    {
+                        bw.Write((uint)entry.CompressedSize);
+                        bw.Write((uint)entry.UncompressedSize);
+                    }
+                }
 
                 ((System.Collections.Generic.List<C1ZipEntry>)_owner.Entries).Add(entry);
                 _owner.WriteArchive(strm);
