@@ -102,6 +102,8 @@ public class ZipFileTests : IDisposable
             Assert.Equal(new StreamReader(e.Open()).ReadToEnd(), Text(deflated));
         }
         Assert.StartsWith("stored.txt data", Text(stored));
+        zip.Entries.ExtractFolder(P("out"));
+        Assert.Equal(Text(deflated), File.ReadAllText(P("out/dir/deflated.txt")));
 
         var other = new C1ZipFile();
         other.Open(new MemoryStream(File.ReadAllBytes(path)));
@@ -228,6 +230,7 @@ public class ZipFileTests : IDisposable
         string file = MakeFile("in/a.txt", "alpha");
         Directory.CreateDirectory(P("in/folder"));
         var zip = new C1ZipFile(P("a.zip"), true);
+        File.SetAttributes(file, FileAttributes.ReadOnly);
         zip.Entries.Add(file, "a.txt", Date);
         zip.Entries.Add(P("in/folder"), "folder");
         Directory.CreateDirectory(P("out"));
@@ -235,6 +238,7 @@ public class ZipFileTests : IDisposable
         zip.Entries[0].Extract(P("out/x.txt"));
         Assert.Equal("alpha", File.ReadAllText(P("out/x.txt")));
         Assert.Equal(Date, File.GetLastWriteTime(P("out/x.txt")));
+        Assert.Equal(FileAttributes.ReadOnly, File.GetAttributes(P("out/x.txt")));
         zip.Entries.Extract(0, P("out/y.txt"));
         zip.Entries.Extract("a.txt", P("out/z.txt"));
         zip.Entries.Extract("a.txt");
@@ -480,6 +484,12 @@ public class ZipFileTests : IDisposable
             for (int i = 0; i < 65535; i++)
                 za.CreateEntry("e" + i, CompressionLevel.NoCompression);
         }
+        // a directory offset of 0xffffffff in the end record sends the reader to the Zip64 record
+        byte[] patched = File.ReadAllBytes(path);
+        BitConverter.GetBytes(uint.MaxValue).CopyTo(patched, patched.Length - 6);
+        File.WriteAllBytes(P("patched.zip"), patched);
+        Assert.Equal(65535, new C1ZipFile(P("patched.zip")).Entries.Count);
+
         var zip = new C1ZipFile(path);
         Assert.Equal(65535, zip.Entries.Count);
         zip.Entries.Add(new MemoryStream(Encoding.ASCII.GetBytes("last")), "last.txt");
