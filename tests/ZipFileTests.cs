@@ -276,6 +276,20 @@ public class ZipFileTests : IDisposable
         Assert.Equal("a", File.ReadAllText(P("out/a.txt")));
         Assert.Equal("b", File.ReadAllText(P("out/sub/deep/b.txt")));
         Assert.True(Directory.Exists(P("out/sub/empty")));
+
+        // an empty path extracts into the current folder
+        string cwd = Directory.GetCurrentDirectory();
+        Directory.SetCurrentDirectory(Directory.CreateDirectory(P("cwd")).FullName);
+        try
+        {
+            zip.Entries.ExtractFolder("");
+        }
+        finally
+        {
+            Directory.SetCurrentDirectory(cwd);
+        }
+        Assert.Equal("a", File.ReadAllText(P("cwd/a.txt")));
+        Assert.Equal("b", File.ReadAllText(P("cwd/sub/deep/b.txt")));
     }
 
     [Fact]
@@ -445,6 +459,7 @@ public class ZipFileTests : IDisposable
         Assert.True(C1ZipFile.IsZipFile(stream));
         Assert.True(stream.CanRead);
         Assert.False(C1ZipFile.IsZipFile(new MemoryStream(new byte[100])));
+        Assert.False(C1ZipFile.IsZipFile(new DeflateStream(new MemoryStream(), CompressionMode.Decompress)));
     }
 
     [Fact]

@@ -319,11 +319,11 @@ namespace C1.C1Zip
             return false;
         }
 
-        private short GetByteCount(string value)
+        private ushort GetByteCount(string value)
         {
             if (!string.IsNullOrEmpty(value))
             {
-                return (short)_encoding.GetByteCount(value);
+                return (ushort)_encoding.GetByteCount(value);
             }
             return 0;
         }
@@ -354,7 +354,7 @@ namespace C1.C1Zip
 
             int nameLength = br.ReadInt16();            
             short extraLength = br.ReadInt16();            
-            short commentLength = br.ReadInt16();          
+            ushort commentLength = br.ReadUInt16();          
             br.ReadInt16();
             InternalAttributes = br.ReadInt16();      
             ExternalAttributes = br.ReadInt32();

@@ -228,7 +228,7 @@ namespace C1.C1Zip
             {
                 string entryName = ze.FileName;
 
-                string fullName = Path.Combine(path, Path.GetDirectoryName(entryName));
+                string fullName = Path.Combine(string.IsNullOrEmpty(path) ? "." : path, Path.GetDirectoryName(entryName));
                 string fileName = Path.GetFileName(entryName);
 
                 string destDirectory = Path.GetFullPath(string.IsNullOrEmpty(fullName) ? "." : fullName);
@@ -338,6 +338,10 @@ namespace C1.C1Zip
         /// zip archive.</exception>
         public void Extract(int index)
         {
+            if ((index < 0) || (index >= this.Count))
+            {
+                throw new IndexOutOfRangeException(Localizer.Localize("Invalid index or entry name."));
+            }
             string path = _file.FileName.Length > 0 ? Path.GetDirectoryName(_file.FileName) : string.Empty;
             if (path.Length > 0)
             {

@@ -299,9 +299,10 @@ namespace C1.C1Zip
         /// </remarks>
         public void Refresh()
             {
-            // With a batch stream open, OpenFileStream re-reads that stream rather than the named
-            // file.
-            Open(this.ArchivePath);
+            // With a batch stream open (always so for an archive in a stream), that stream is
+            // re-read rather than the named file.
+            if (BatchStream != null) ReadCentralDirectory(BatchStream, true);
+            else Open(this.ArchivePath);
             }
 
         /// <summary>
@@ -412,7 +413,7 @@ namespace C1.C1Zip
             {
             // Fewer than 22 bytes can't hold an end record, and seeking is needed because that
             // record is searched from the end.
-            if (stream == null || stream.Length < EndRecordMinSize || !stream.CanSeek) return false;
+            if (stream == null || !stream.CanSeek || stream.Length < EndRecordMinSize) return false;
             long pos = stream.Position;
             try
                 {
@@ -1031,7 +1032,7 @@ namespace C1.C1Zip
             CentralDirectorySize = binReader.ReadUInt32();
             CentralDirectoryOffset = binReader.ReadUInt32();
             CommentText = string.Empty;
-            short cbComment = binReader.ReadInt16();
+            ushort cbComment = binReader.ReadUInt16();
             if (cbComment > 0)
                 {
                 byte[] bytesComment = binReader.ReadBytes(cbComment);
