@@ -218,7 +218,11 @@ namespace C1.C1Zip
         public void ExtractFolder(string path)
         {
             string separator = Path.DirectorySeparatorChar.ToString();
-            string rootPath = Path.GetFullPath(string.IsNullOrEmpty(path) ? "." : path);
+            if (string.IsNullOrEmpty(path))
+            {
+                path = ".";
+            }
+            string rootPath = Path.GetFullPath(path);
             if (!rootPath.EndsWith(separator))
             {
                 rootPath += separator;
@@ -228,7 +232,7 @@ namespace C1.C1Zip
             {
                 string entryName = ze.FileName;
 
-                string fullName = Path.Combine(string.IsNullOrEmpty(path) ? "." : path, Path.GetDirectoryName(entryName));
+                string fullName = Path.Combine(path, Path.GetDirectoryName(entryName));
                 string fileName = Path.GetFileName(entryName);
 
                 string destDirectory = Path.GetFullPath(string.IsNullOrEmpty(fullName) ? "." : fullName);

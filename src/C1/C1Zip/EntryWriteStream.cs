@@ -163,7 +163,7 @@ namespace C1.C1Zip
                     }
                 }
 
-                ((System.Collections.Generic.List<C1ZipEntry>)_owner.Entries).Add(entry);
+                _owner.EntryCollection.Add(entry);
                 _owner.WriteArchive(strm);
             }
             finally
