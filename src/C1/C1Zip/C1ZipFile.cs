@@ -551,7 +551,7 @@ namespace C1.C1Zip
                     System.IO.FileShare.ReadWrite))
                 {
                 // Files shorter than the signature can't match.
-                if (fs.Length < 4) return false;
+                if (fs.Length < IS_ZIP_BYTES) return false;
                 byte[] buf = new byte[IS_ZIP_BYTES];
                 int cbRead = IS_ZIP_BYTES;
                 int offs = 0;
@@ -584,7 +584,7 @@ namespace C1.C1Zip
                 using (FileStream fs = new FileStream(fileName,
                             System.IO.FileMode.Open, System.IO.FileAccess.Read,
                             System.IO.FileShare.ReadWrite))
-                    AddStream((Stream)fs, entryFileName, dt);
+                    AddStream(fs, entryFileName, dt);
                 }
             else if (System.IO.Directory.Exists(fileName))
                 {
@@ -674,7 +674,7 @@ namespace C1.C1Zip
                 strm.SetLength(_baseOffs + CentralDirectoryOffset);
 
                 // Copy remainder to fill hole
-                long cbNewEntry = DeleteRangeFromStream(strm, index);
+                long cbRemoved = DeleteRangeFromStream(strm, index);
 
                 // The entry leaves the list only after its bytes are gone, since
                 // DeleteRangeFromStream needs both its offset and the next entry's.
@@ -682,7 +682,7 @@ namespace C1.C1Zip
 
                 // adjust locations of following entries
                 for (int i = index; i < this.EntryCollection.Count; i++)
-                    this.EntryCollection[i].LocalHeaderOffset -= cbNewEntry;
+                    this.EntryCollection[i].LocalHeaderOffset -= cbRemoved;
 
                 // Example: bodies at 0, 1000 and 2500 with the directory at 4000; removing index 1
                 // moves 1500 bytes down to 1000, the last entry's offset drops to 1000 and
@@ -728,13 +728,13 @@ namespace C1.C1Zip
 
                     indexLastProcessed = x;
                     // Copy remainder to fill hole
-                    long cbNewEntry = DeleteRangeFromStream(strm, x);
+                    long cbRemoved = DeleteRangeFromStream(strm, x);
 
                     this.EntryCollection.RemoveAt(x);
 
                     // adjust locations of following entries
                     for (int i = x; i < this.EntryCollection.Count; i++)
-                        this.EntryCollection[i].LocalHeaderOffset -= cbNewEntry;
+                        this.EntryCollection[i].LocalHeaderOffset -= cbRemoved;
                 }
 
                 // One directory is written after all removals.
@@ -819,9 +819,8 @@ namespace C1.C1Zip
                     }
                 }
 
-            // 16 is the value of FileAttributes.Directory; such entries create a folder and copy
-            // no data.
-            if ((entry.ExternalAttributes & 16) != 0)
+            // Folder entries create a folder and copy no data.
+            if ((entry.Attributes & FileAttributes.Directory) != 0)
                 {
                 if (!System.IO.Directory.Exists(fileName))
                     System.IO.Directory.CreateDirectory(fileName);
@@ -1048,7 +1047,7 @@ namespace C1.C1Zip
                 throw new NotSupportedException(Localizer.Localize("Disk spanning not supported."));
 
             // validate extent of local headers
-            if (ens2 != 0xffff && CentralDirectorySize < ens2 * 46)
+            if (ens2 != 0xffff && CentralDirectorySize < ens2 * C1ZipEntry.CentralHeaderSize)
                 throw new ZipFileException(Localizer.Localize("Zip file is corrupted (wrong header size)."), FileName);
 
             // Offsets read from the directory are used as absolute stream positions.
@@ -1169,7 +1168,7 @@ namespace C1.C1Zip
                 // Input that ends early stops the copy without error; the result is still true.
                 if (cb == 0) break;
                 outs.Write(CopyBuffer, 0, cb);
-                cbMax -= (uint)cb;
+                cbMax -= cb;
 
                 // allow user cancel
                 if (ev != null)
@@ -1198,7 +1197,7 @@ namespace C1.C1Zip
                 int cb = ins.Read(cpyBuf, 0, cbChunk);
                 if (cb == 0) break;
                 outs.Write(cpyBuf, 0, cb);
-                cbMax -= (uint)cb;
+                cbMax -= cb;
                 }
             outs.Flush();
             }
@@ -1235,7 +1234,7 @@ namespace C1.C1Zip
 
                     // Example: with SizeCompressedLong 1012 the reader is limited to 1000 bytes
                     // after the 12-byte header.
-                    long cbMax = entry.SizeCompressedLong - 12; // drop encryption header
+                    long cbMax = entry.SizeCompressedLong - ZipCryptoStream.EncryptionHeaderSize; // drop encryption header
                     zsr = new C1ZStreamReader(decryptor, true, cbMax, (int)entry.Method);
                     }
                 else // without password we can back up to the original stream
@@ -1301,13 +1300,13 @@ namespace C1.C1Zip
             strm.Position = CentralDirectoryOffset;
             for (;;)
                 {
-                // Each header is read into a new entry, which is appended through
-                // List<C1ZipEntry>.Add so that only the in-memory list changes.
+                // Each header is read into a new entry, which is appended to the in-memory list
+                // only.
                 C1ZipEntry zipEntry = new C1ZipEntry(this);
                 if (false == zipEntry.ReadCentralHeader(strm))
                     break;
             
-                ((List<C1ZipEntry>)EntryCollection).Add(zipEntry);
+                EntryCollection.Add(zipEntry);
                 }
             }
 
@@ -1373,8 +1372,8 @@ namespace C1.C1Zip
             // Count and offset are capped at their 16- and 32-bit maxima; a capped offset of
             // 0xffffffff sends ReadCentralDirectory to the Zip64 record, and a count of 65535
             // skips its header-size check.
-            int _centralDirCount = Math.Min(EntryCollection.Count, 65535);
-            long DirPos = Math.Min(this.CentralDirectoryOffset, 0x00000000ffffffff);
+            int centralDirCount = Math.Min(EntryCollection.Count, 65535);
+            long dirPos = Math.Min(this.CentralDirectoryOffset, 0x00000000ffffffff);
 
             // The byte length of the comment goes into the record; with a multi-byte encoding it
             // can differ from the character count.
@@ -1385,13 +1384,13 @@ namespace C1.C1Zip
             binWriter.Write((ushort)0);
             binWriter.Write((ushort)0);
             // entries on this disk
-            binWriter.Write((ushort)_centralDirCount);
+            binWriter.Write((ushort)centralDirCount);
             //total entries
-            binWriter.Write((ushort)_centralDirCount);
+            binWriter.Write((ushort)centralDirCount);
             // directory size
             binWriter.Write(CentralDirectorySize);
             // directory pos
-            binWriter.Write((uint)DirPos);
+            binWriter.Write((uint)dirPos);
             // report size of comment
             binWriter.Write((ushort)bytesComment.Length);
             // LENVAR comment
@@ -1430,7 +1429,7 @@ namespace C1.C1Zip
 
             int cBuf;
             byte[] arb = this.CopyBuffer;
-            // Chunks are at most the buffer size; each read offset lies cbNewEntry bytes past the
+            // Chunks are at most the buffer size; each read offset lies cbRemoved bytes past the
             // write offset, so bytes are copied before they are overwritten.
             if (cbCopyLeft > arb.Length)
                 cbCopyLeft = arb.Length;
@@ -1453,12 +1452,12 @@ namespace C1.C1Zip
             if (postEntry != posCopyRem)
                 throw new IOException(Localizer.Localize("Error writing data to Zip file (file may be corrupted)."));
 
-            long cbNewEntry = postEntryNextIndex - posw;
+            long cbRemoved = postEntryNextIndex - posw;
 
-            // Cuts off the last cbNewEntry bytes, which now duplicate data already moved down.
-            strm.SetLength(strm.Length - cbNewEntry);
+            // Cuts off the last cbRemoved bytes, which now duplicate data already moved down.
+            strm.SetLength(strm.Length - cbRemoved);
 
-            return cbNewEntry;
+            return cbRemoved;
             }
 
         /// <summary>
