@@ -19,11 +19,11 @@ namespace C1.C1Zip
         /// <summary>
         /// Specifies the minimum version needed to extract the zip entry (2.0)
         /// </summary>
-        internal const ushort DefaultVersionNeeded = (ushort) 20;
+        internal const ushort DefaultVersionNeeded = 20;
         /// <summary>
         /// Specifies the minimum version needed to extract the zip64 entry (4.5)
         /// </summary>
-        internal const ushort Zip64Version = (ushort)45;
+        internal const ushort Zip64Version = 45;
 
         internal C1ZipFile Owner;
         internal short Flags; 
@@ -59,7 +59,7 @@ namespace C1.C1Zip
             {
                 if (UncompressedSize > Int32.MaxValue)
                 {
-                    throw new ZipFileException(Localizer.Localize("Size is too large to be represented as an Int32, use SizeUncompressedLong instead."), FileName);
+                    throw new ZipFileException(Localizer.Localize(C1ZipFile.SizeUncompressedTooLargeMessage), FileName);
                 }
 
                 return (Int32)UncompressedSize;
@@ -73,7 +73,7 @@ namespace C1.C1Zip
             {
                 if (CompressedSize > Int32.MaxValue) 
                 {
-                    throw new ZipFileException(Localizer.Localize("Size is too large to be represented as an Int32, use SizeCompressedLong instead."), FileName);
+                    throw new ZipFileException(Localizer.Localize(C1ZipFile.SizeCompressedTooLargeMessage), FileName);
                 }
                 
                 return (Int32)CompressedSize;
@@ -137,7 +137,7 @@ namespace C1.C1Zip
         /// </summary>
         public bool CheckCRC32()
         {
-            long temp = 0;
+            long crc = 0;
 
             Stream stream = null;
 
@@ -149,7 +149,7 @@ namespace C1.C1Zip
 
                 long size = this.UncompressedSize;
 
-                byte[] buffer = new byte[262144];
+                byte[] buffer = new byte[C1ZipFile.DefaultBufferSize];
 
                 while (size > 0)
                 {
@@ -163,13 +163,13 @@ namespace C1.C1Zip
 
                     size -= nRead;
 
-                    temp = crc32.Update(temp, buffer, 0, nRead);
+                    crc = crc32.Update(crc, buffer, 0, nRead);
                 }
             }
             catch 
             {
                 // force mismatch
-                temp = Crc + 1;
+                crc = Crc + 1;
                 throw;
             }
             finally
@@ -177,7 +177,7 @@ namespace C1.C1Zip
                 if (stream != null) stream.Close();
             }
 
-            return (int)temp == Crc;
+            return (int)crc == Crc;
         }
 
         /// <summary>
@@ -323,7 +323,7 @@ namespace C1.C1Zip
         {
             if (!string.IsNullOrEmpty(value))
             {
-                return (ushort)_encoding.GetByteCount(value);
+                return (ushort)EntryEncoding.GetByteCount(value);
             }
             return 0;
         }
@@ -368,7 +368,7 @@ namespace C1.C1Zip
                 throw new ZipFileException(Localizer.Localize("Zip file is corrupted (wrong entry name size)."), FileName);
             }
 
-            this.Name = _encoding.GetString(nameBytes, 0, nameBytes.Length);
+            this.Name = EntryEncoding.GetString(nameBytes, 0, nameBytes.Length);
 
             if (extraLength > 0) 
             {
@@ -380,12 +380,12 @@ namespace C1.C1Zip
             CommentText = string.Empty;
             if (commentLength > 0)
             {
-                nameBytes = br.ReadBytes(commentLength);
-                if (nameBytes.Length != commentLength)
+                byte[] commentBytes = br.ReadBytes(commentLength);
+                if (commentBytes.Length != commentLength)
                 {
                     throw new ZipFileException(Localizer.Localize("Zip file is corrupted (wrong entry comment size)."), FileName);
                 }
-                CommentText = _encoding.GetString(nameBytes, 0, nameBytes.Length);
+                CommentText = EntryEncoding.GetString(commentBytes, 0, commentBytes.Length);
             }
             return true;
         }
@@ -409,7 +409,7 @@ namespace C1.C1Zip
             bw.Write(UInt32FromInt64(CompressedSize, addZIP64SizeFields));
             bw.Write(UInt32FromInt64(UncompressedSize, addZIP64SizeFields));
             bw.Write(GetByteCount(FileName));     // nameLength
-            bw.Write((short)(zip64extra != null ? zip64extra.Length : 0));  // extraLemgth
+            bw.Write((short)(zip64extra != null ? zip64extra.Length : 0));  // extraLength
             bw.Write(GetByteCount(Comment));  // commentLength
             bw.Write((short)0);                // diskStart
             bw.Write(InternalAttributes);      // internalAtt
@@ -418,7 +418,7 @@ namespace C1.C1Zip
 
             if (!string.IsNullOrEmpty(FileName))
             {
-                bw.Write(_encoding.GetBytes(FileName));
+                bw.Write(EntryEncoding.GetBytes(FileName));
             }
             if (zip64extra != null)
             {
@@ -426,7 +426,7 @@ namespace C1.C1Zip
             }
             if (!string.IsNullOrEmpty(Comment))
             {
-                bw.Write(_encoding.GetBytes(Comment));
+                bw.Write(EntryEncoding.GetBytes(Comment));
             }
             int size = CentralHeaderSize +
                        GetByteCount(FileName) + 
@@ -508,11 +508,11 @@ namespace C1.C1Zip
             bw.Write(UInt32FromInt64(CompressedSize, addZIP64SizeFields));
             bw.Write(UInt32FromInt64(UncompressedSize, addZIP64SizeFields));
             bw.Write(GetByteCount(FileName));
-            bw.Write((short)(zip64extra != null ? zip64extra.Length : 0));  // extraLemgth
+            bw.Write((short)(zip64extra != null ? zip64extra.Length : 0));  // extraLength
 
             if (!string.IsNullOrEmpty(FileName))
             {
-                bw.Write(_encoding.GetBytes(FileName));
+                bw.Write(EntryEncoding.GetBytes(FileName));
             }
             if (zip64extra != null)
             {
@@ -564,7 +564,7 @@ namespace C1.C1Zip
             get { return ((Flags & 8) != 0); }
         }
 
-        private Encoding _encoding
+        private Encoding EntryEncoding
         {
             get { return Owner.EntryEncoding; }
         }
@@ -582,17 +582,17 @@ namespace C1.C1Zip
             int month = (date >> 5) & 0x000f;
             int year = ((date >> 9) & 0x007f) + 1980;
 
-            DateTime time2 = DateTime.MinValue;
+            DateTime dateTime = DateTime.MinValue;
             if (month > 0 && days > 0)
             {
                 try
                 {
-                    time2 = new DateTime(year, month, days, hours, min, sec_2);
+                    dateTime = new DateTime(year, month, days, hours, min, sec_2);
                 }
                 catch { }
             }
 
-            return time2;
+            return dateTime;
         }
 
         private void DateTimeToDosTime(DateTime time, out short cTime, out short cDate)
@@ -626,7 +626,7 @@ namespace C1.C1Zip
                 Flags |= (1 << 0) | (1 << 3);
             }
 
-            if (_encoding == Encoding.UTF8)
+            if (EntryEncoding == Encoding.UTF8)
             {
                 Flags |= (1 << 11);
             }
@@ -634,8 +634,8 @@ namespace C1.C1Zip
 
         private static string SanitizeEntryName(string name)
         {
-            name = name.Replace(Path.DirectorySeparatorChar, '/');
-            return name.Replace(Path.AltDirectorySeparatorChar, '/');
+            name = name.Replace(Path.DirectorySeparatorChar, C1ZipFile.DirectorySeparator);
+            return name.Replace(Path.AltDirectorySeparatorChar, C1ZipFile.DirectorySeparator);
         }
 
         #endregion

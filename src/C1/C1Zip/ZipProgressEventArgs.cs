@@ -43,7 +43,7 @@ namespace C1.C1Zip
                 // Lengths above Int32.MaxValue, such as a 3 GB file, throw here; FileLengthLong
                 // always works.
                 if (_fileLength > Int32.MaxValue)
-                    throw new ZipFileException(Localizer.Localize("Length is too large to be represented as an Int32, use LengthLong instead."), FileName);
+                    throw new ZipFileException(Localizer.Localize(C1ZipFile.LengthTooLargeMessage), FileName);
                 return (int)_fileLength;
                 }
             }
@@ -84,7 +84,7 @@ namespace C1.C1Zip
                 {
                 // Same 2 GB limit as FileLength; PositionLong has none.
                 if (BytesProcessed > Int32.MaxValue)
-                    throw new ZipFileException(Localizer.Localize("Position is too large to be represented as an Int32, use PositionLong instead."), FileName);
+                    throw new ZipFileException(Localizer.Localize(C1ZipFile.PositionTooLargeMessage), FileName);
                 return (int)BytesProcessed;
                 }
             }
