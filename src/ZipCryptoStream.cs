@@ -13,7 +13,7 @@ internal class ZipCryptoStream : Stream
     private string _password;
 
     private uint[] _keys;
-    private long _totalRead;
+    private long _crc;
     private IChecksum _crc32;
 
     internal const int EncryptionHeaderSize = 12;
@@ -93,7 +93,7 @@ internal class ZipCryptoStream : Stream
         EncryptBuffer(buffer, offset, count);
 
         // Compute CRC-32
-        _totalRead = _crc32.Update(_totalRead, buffer, offset, count);
+        _crc = _crc32.Update(_crc, buffer, offset, count);
 
         // Write in base
         _baseStream.Write(buffer, offset, count);
@@ -101,7 +101,7 @@ internal class ZipCryptoStream : Stream
 
     internal bool VerifyPassword()
     {
-        CheckPassword();
+        InitKeys();
         return ValidateDecryptHeader();
     }
 
@@ -132,7 +132,7 @@ internal class ZipCryptoStream : Stream
 
     internal void WriteHeader(long crc32, byte[] buffer)
     {
-        CheckPassword();
+        InitKeys();
         byte[] rndBytes = new byte[4];
         using (RandomNumberGenerator rnd = RandomNumberGenerator.Create())
         {
@@ -155,7 +155,7 @@ internal class ZipCryptoStream : Stream
     }
 
     // Internals-----------------------------------------
-    private void CheckPassword()
+    private void InitKeys()
     {
         _keys[0] = 0x12345678;
         _keys[1] = 0x23456789;
@@ -163,7 +163,7 @@ internal class ZipCryptoStream : Stream
 
         for (int i = 0; i < _password.Length; ++i)
         {
-            UpdateKeys((char)_password[i]);
+            UpdateKeys(_password[i]);
         }
     }
 
@@ -185,28 +185,28 @@ internal class ZipCryptoStream : Stream
 
     private bool ValidateDecryptHeader()
     {
-        byte tByte = 0;
-        byte[] buffer = new byte[262144];
+        byte checkByte = 0;
+        byte[] buffer = new byte[EncryptionHeaderSize];
 
         _baseStream.Read(buffer, 0, EncryptionHeaderSize);
         for (int i = 0; i < EncryptionHeaderSize; i++)
         {
-            tByte = DecryptByte(buffer[i]);
+            checkByte = DecryptByte(buffer[i]);
         }
 
         if (!_entry.IsDataDescriptor)
         { // we have CRC32 from the header
-            return ((_entry.Crc >> 24) & 0xFF) == tByte;
+            return ((_entry.Crc >> 24) & 0xFF) == checkByte;
         }
         else
         { // no CRC32 in the header, we use DOS Time as validation.
-            return ((_entry.ModTime & 0xFF00) >> 8) == tByte;
+            return ((_entry.ModTime & 0xFF00) >> 8) == checkByte;
         }
     }
 
     private byte DecryptRandomByte()
     {
-        uint temp = (_keys[2] & (uint)0xFFFF) | 2;
+        uint temp = (_keys[2] & 0xFFFF) | 2;
         return (byte)((temp * (temp ^ 1)) >> 8);
     }
 
