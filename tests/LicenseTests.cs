@@ -35,7 +35,7 @@ internal class TestProvider : LicenseProviderBase<TestProduct>
 public class LicenseTests
 {
     [Fact]
-    public void Job19_LicenseLookupWithNoKeyIsNotLicensed()
+    public void LicenseLookupWithNoKeyIsNotLicensed()
     {
         var runtime = LicenseManager2<TestProduct>.RunTimeLicense;
         Assert.Equal(LicenseStatus.NotExist, runtime.Status);
@@ -94,7 +94,7 @@ public class LicenseTests
     }
 
     [Fact]
-    public void Job20_DialogResourcesAndCompiledPanel()
+    public void DialogResourcesAndCompiledPanel()
     {
         foreach (var image in new[] { LicenseResource.ErrorIcon, LicenseResource.InfoIcon, LicenseResource.WarningIcon, LicenseResource.LogomarkImage })
         {

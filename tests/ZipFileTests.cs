@@ -8,7 +8,7 @@ using C1.C1Zip;
 using C1.C1Zip.ZLib;
 using Xunit;
 
-// One test a job of the zip library, then the rules and error paths they rest on.
+// One test for each operation of the zip library, then the rules and error paths they rest on.
 public class ZipFileTests : IDisposable
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("ziptest").FullName;
@@ -57,7 +57,7 @@ public class ZipFileTests : IDisposable
     }
 
     [Fact]
-    public void Job01_CreateEmptyArchiveInFileAndStream()
+    public void CreateEmptyArchiveInFileAndStream()
     {
         var zip = new C1ZipFile();
         zip.Create(P("a.zip"));
@@ -74,7 +74,7 @@ public class ZipFileTests : IDisposable
     }
 
     [Fact]
-    public void Job02_OpenAndListArchiveOfAnotherTool()
+    public void OpenAndListArchiveOfAnotherTool()
     {
         string path = MakeForeignArchive("f.zip", "stored.txt", "dir/deflated.txt");
         using (var za = ZipFile.Open(path, ZipArchiveMode.Update))
@@ -124,7 +124,7 @@ public class ZipFileTests : IDisposable
     }
 
     [Fact]
-    public void Job03_AddFilesAtEachLevelReadBackByZipArchive()
+    public void AddFilesAtEachLevelReadBackByZipArchive()
     {
         string file = MakeFile("src/sub/data.txt", string.Concat(Enumerable.Repeat("some text to compress ", 500)));
         string other = MakeFile("src/other.txt", "other");
@@ -152,7 +152,7 @@ public class ZipFileTests : IDisposable
     }
 
     [Fact]
-    public void Job04_AddFromStream()
+    public void AddFromStream()
     {
         var zip = new C1ZipFile(P("a.zip"), true);
         zip.Entries.Add(new MemoryStream(Encoding.ASCII.GetBytes("one")), "one.txt");
@@ -163,7 +163,7 @@ public class ZipFileTests : IDisposable
     }
 
     [Fact]
-    public void Job05_AddFolder()
+    public void AddFolder()
     {
         MakeFile("tree/a.txt", "a");
         MakeFile("tree/b.log", "b");
@@ -185,7 +185,7 @@ public class ZipFileTests : IDisposable
     }
 
     [Fact]
-    public void Job06_WriteEntryThroughStream()
+    public void WriteEntryThroughStream()
     {
         var zip = new C1ZipFile(P("a.zip"), true);
         zip.TempFileName = P("staging.tmp");
@@ -207,7 +207,7 @@ public class ZipFileTests : IDisposable
     }
 
     [Fact]
-    public void Job07_ReadEntryThroughStream()
+    public void ReadEntryThroughStream()
     {
         var zip = new C1ZipFile(P("a.zip"), true);
         var data = new byte[700000];
@@ -225,7 +225,7 @@ public class ZipFileTests : IDisposable
     }
 
     [Fact]
-    public void Job08_ExtractOneEntry()
+    public void ExtractOneEntry()
     {
         string file = MakeFile("in/a.txt", "alpha");
         Directory.CreateDirectory(P("in/folder"));
@@ -265,7 +265,7 @@ public class ZipFileTests : IDisposable
     }
 
     [Fact]
-    public void Job09_ExtractFolder()
+    public void ExtractFolder()
     {
         MakeFile("tree/a.txt", "a");
         MakeFile("tree/sub/deep/b.txt", "b");
@@ -303,7 +303,7 @@ public class ZipFileTests : IDisposable
     }
 
     [Fact]
-    public void Job10_RemoveEntries()
+    public void RemoveEntries()
     {
         var zip = new C1ZipFile(P("a.zip"), true);
         for (int i = 0; i < 8; i++)
@@ -325,7 +325,7 @@ public class ZipFileTests : IDisposable
     }
 
     [Fact]
-    public void Job11_Comments()
+    public void Comments()
     {
         var zip = new C1ZipFile(P("a.zip"), true);
         zip.Entries.Add(new MemoryStream(new byte[] { 1 }), "a.bin");
@@ -342,7 +342,7 @@ public class ZipFileTests : IDisposable
     }
 
     [Fact]
-    public void Job12_PasswordEncryptsAndDecrypts()
+    public void PasswordEncryptsAndDecrypts()
     {
         string file = MakeFile("secret.txt", string.Concat(Enumerable.Repeat("secret ", 100)));
         var zip = new C1ZipFile(P("a.zip"), true);
@@ -375,7 +375,7 @@ public class ZipFileTests : IDisposable
     }
 
     [Fact]
-    public void Job13_CheckCRC32FindsDamage()
+    public void CheckCRC32FindsDamage()
     {
         string path = MakeForeignArchive("f.zip", "stored.txt", "deflated.txt");
         var zip = new C1ZipFile(path);
@@ -400,7 +400,7 @@ public class ZipFileTests : IDisposable
     }
 
     [Fact]
-    public void Job14_ProgressAndCancel()
+    public void ProgressAndCancel()
     {
         var zip = new C1ZipFile(P("a.zip"), true);
         zip.CompressionLevel = CompressionLevelEnum.NoCompression;
@@ -427,7 +427,7 @@ public class ZipFileTests : IDisposable
     }
 
     [Fact]
-    public void Job15_BatchMode()
+    public void BatchMode()
     {
         using (var zip = new C1ZipFile(P("a.zip"), true))
         {
@@ -446,7 +446,7 @@ public class ZipFileTests : IDisposable
     }
 
     [Fact]
-    public void Job16_IsZipFile()
+    public void IsZipFile()
     {
         new C1ZipFile(P("a.zip"), true);
         MakeFile("text.txt", "not a zip archive, just some text");
@@ -463,7 +463,7 @@ public class ZipFileTests : IDisposable
     }
 
     [Fact]
-    public void Job17_NameEncoding()
+    public void NameEncoding()
     {
         var zip = new C1ZipFile(P("utf8.zip"), true);
         zip.UseUtf8Encoding = true;
@@ -491,7 +491,7 @@ public class ZipFileTests : IDisposable
     }
 
     [Fact]
-    public void Job18_Zip64RecordsWrittenBackForManyEntries()
+    public void Zip64RecordsWrittenBackForManyEntries()
     {
         string path = P("many.zip");
         using (var za = ZipFile.Open(path, ZipArchiveMode.Create))
