@@ -1268,13 +1268,12 @@ namespace C1.C1Zip
                 return true;
 
             bool validPassword = true;
-            C1ZStreamReader reader = null;
             Stream inStream = null;
             try 
                 {
                 inStream = OpenFileStream(this.FileName, true, false);
                 entry.ReadLocalHeader(inStream); // resume header info
-                // With password we use our ZipCryptoStream + C1ZStreamReader.
+                // Only the encryption header is read, through a ZipCryptoStream.
                 ZipCryptoStream decryptor = new ZipCryptoStream(entry, inStream);
                 validPassword = decryptor.VerifyPassword();
                 }
@@ -1282,8 +1281,6 @@ namespace C1.C1Zip
                 {
                 // The archive stream is closed here unless it is the batch stream.
                 CloseStream(inStream);
-                if (reader != null)
-                    reader.Close();
                 }
             return validPassword;
             }
