@@ -8,7 +8,6 @@
  * through OpenEntryReader, and copies raise the cancellable Progress event.
  */
 using System;
-using System.Collections.Generic;
 using System.Text;
 using System.IO;
 
